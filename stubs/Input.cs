@@ -36,13 +36,13 @@ namespace UnityEngine.InputSystem
 
     public class Mouse : Pointer
     {
-        public static Mouse current;
+        public static new Mouse current;
         public readonly Vector2Control scroll = new Vector2Control();
     }
 
     public class Touchscreen : Pointer
     {
-        public static Touchscreen current;
+        public static new Touchscreen current;
     }
 
     public enum TouchPhase { None, Began, Moved, Ended, Canceled, Stationary }
