@@ -25,6 +25,7 @@ public class Scene
         Screen.width = 1920;
         Screen.height = 1080;
         Pointer.current = Mouse.current = mouse;
+        mouse.position.value = new Vector2(960f, 540f);
         Touchscreen.current = touchscreen;
         Touch.touches = new Touch[0];
 
@@ -135,7 +136,7 @@ public class Scene
                 new Touch { phase = phase, screenPosition = new Vector2(x + d / 2f, y) },
             };
             touchscreen.press.Set(i < 11);
-            PlayerLoop.Frame();
+            Frame();
         }
         Touch.touches = new Touch[0];
         Pointer.current = mouse;

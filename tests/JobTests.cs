@@ -8,7 +8,7 @@ using Xunit;
 // The scene and the engine stand-in are one live world, so tests take turns.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-public class JobTests
+public partial class JobTests
 {
     readonly Scene scene = new Scene();
 
@@ -19,6 +19,11 @@ public class JobTests
     const float StripLeft = Right - (Right - SimLeft) / 0.8f;
 
     string Label(string field) => ((TMPro.TextMeshProUGUI)typeof(UIManager).GetField(field).GetValue(scene.ui)).text;
+
+    void Move(params (string slider, float value)[] moves)
+    {
+        foreach (var (slider, value) in moves) Assert.Null(scene.Set("Slider_" + slider, value));
+    }
 
     void Run(int frames)
     {
@@ -96,12 +101,32 @@ public class JobTests
     [InlineData(4, 35f)]
     public void NoParticleEntersAnyShape(int shape, float turn)
     {
-        scene.Set("Slider_ObjShape", shape);
-        scene.Set("Slider_ObjRotate", turn);
-        scene.Set("Slider_ObjDeform", 1.5f);
-        scene.Set("Slider_ObjSize", 2f);
+        Move(("ObjShape", shape), ("ObjRotate", turn), ("ObjDeform", 1.5f), ("ObjSize", 2f));
         Run(60);
         Assert.DoesNotContain(scene.Particles(), Inside);
+    }
+
+    [Fact]
+    public void J7_PressureMapShowsTheGridAndIsHigherAheadOfTheObstacle()
+    {
+        Move(("ObjShape", 1f), ("ObjSize", 2f));
+        Assert.Null(scene.Press("Button_Pressure"));
+        Run(40);
+        MeshRenderer background = scene.fluid.backgroundRenderer;
+        Assert.True(background.enabled);
+        Material map = background.sharedMaterial;
+        Assert.Equal(new Vector4(SimLeft, Right, Top, -Top), map.GetVector("_Bounds"));
+        int columns = map.GetInt("_GridResX"), rows = map.GetInt("_GridResY");
+        var pressure = new float[map.GetBuffer("_PressureBuffer").count];
+        Assert.Equal(columns * rows, pressure.Length);
+        map.GetBuffer("_PressureBuffer").GetData(pressure);
+        float At(float x) => pressure[rows / 2 * columns + (int)((x - SimLeft) / (Right - SimLeft) * columns)];
+        Assert.True(At(-1.6f) > 0f && At(-1.6f) > At(1.6f), $"ahead {At(-1.6f)}, behind {At(1.6f)}");
+
+        Assert.Null(scene.Press("Button_Pressure"));
+        Assert.False(background.enabled);
+        scene.Frame();
+        Assert.False(background.enabled);
     }
 
     [Fact]
