@@ -45,7 +45,7 @@ namespace UnityEngine
         public T GetComponent<T>() => gameObject.GetComponent<T>();
 
         public T GetComponentInChildren<T>() =>
-            GetComponent<T>() is T own && own != null ? own
+            GetComponent<T>() is T own ? own
             : transform.children.Select(c => c.GetComponentInChildren<T>()).FirstOrDefault(c => c != null);
     }
 
