@@ -12,7 +12,7 @@ namespace UnityEngine
         public string name;
 
         public static T FindAnyObjectByType<T>() where T : Object =>
-            PlayerLoop.scene.SelectMany(o => o.components).OfType<T>().FirstOrDefault();
+            PlayerLoop.Components().OfType<T>().FirstOrDefault();
     }
 
     public sealed class GameObject : Object
@@ -79,7 +79,8 @@ namespace UnityEngine
         internal static readonly List<GameObject> scene = new List<GameObject>();
         static readonly HashSet<MonoBehaviour> started = new HashSet<MonoBehaviour>();
 
-        static List<MonoBehaviour> Behaviours() => scene.SelectMany(o => o.components).OfType<MonoBehaviour>().ToList();
+        internal static IEnumerable<Component> Components() => scene.SelectMany(o => o.components);
+        static List<MonoBehaviour> Behaviours() => Components().OfType<MonoBehaviour>().ToList();
 
         internal static void Send(MonoBehaviour behaviour, string message) =>
             behaviour.GetType().GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
@@ -144,7 +145,7 @@ namespace UnityEngine
     public static class Physics2D
     {
         public static Collider2D OverlapPoint(Vector2 point) =>
-            PlayerLoop.scene.SelectMany(o => o.components).OfType<Collider2D>().FirstOrDefault(c => c.OverlapPoint(point));
+            PlayerLoop.Components().OfType<Collider2D>().FirstOrDefault(c => c.OverlapPoint(point));
     }
 
     public class Mesh : Object

@@ -49,6 +49,7 @@ namespace UnityEngine
         static readonly Dictionary<string, Type> compiled = new Dictionary<string, Type>();
         readonly object program;
         readonly List<string> kernels;
+        readonly List<(Action<uint3> run, numthreads threads)> entries;
         readonly List<Dictionary<string, ComputeBuffer>> buffers;
 
         public ComputeShader(string source)
@@ -57,6 +58,8 @@ namespace UnityEngine
             buffers = kernels.Select(_ => new Dictionary<string, ComputeBuffer>()).ToList();
             if (!compiled.TryGetValue(source, out Type type)) compiled[source] = type = Compile(source);
             program = Activator.CreateInstance(type);
+            entries = kernels.Select(k => type.GetMethod(k))
+                .Select(m => (m.CreateDelegate<Action<uint3>>(program), m.GetCustomAttribute<numthreads>())).ToList();
         }
 
         public int FindKernel(string name) => kernels.IndexOf(name);
@@ -74,10 +77,11 @@ namespace UnityEngine
         public void Dispatch(int kernel, int groupsX, int groupsY, int groupsZ)
         {
             foreach (var (name, buffer) in buffers[kernel])
-                Global(name).SetValue(program, Activator.CreateInstance(Global(name).FieldType, buffer));
-            MethodInfo method = program.GetType().GetMethod(kernels[kernel]);
-            var threads = method.GetCustomAttribute<numthreads>();
-            var run = method.CreateDelegate<Action<uint3>>(program);
+            {
+                FieldInfo field = Global(name);
+                field.SetValue(program, Activator.CreateInstance(field.FieldType, buffer));
+            }
+            var (run, threads) = entries[kernel];
             for (uint z = 0; z < groupsZ * threads.z; z++)
                 for (uint y = 0; y < groupsY * threads.y; y++)
                     for (uint x = 0; x < groupsX * threads.x; x++)
