@@ -5,7 +5,7 @@ using Xunit;
 public partial class JobTests
 {
     [Fact]
-    public void J2_ObstacleSlidersShapeTurnAndSizeTheObstacle()
+    public void ObstacleSlidersShapeTurnAndSizeTheObstacle()
     {
         Move(("ObjDeform", 2f), ("ObjSize", 1.5f), ("ObjRotate", 30f), ("ObjFriction", 0.5f));
         Assert.Equal(new Vector3(3f, 1.5f, 1f), scene.ui.Obstacle.localScale);
@@ -24,7 +24,7 @@ public partial class JobTests
     }
 
     [Fact]
-    public void J3_FluidAndViewSlidersSetLabelsCameraAndScaleBar()
+    public void FluidAndViewSlidersSetLabelsCameraAndScaleBar()
     {
         Move(("FluidSpeed", 2f), ("FluidViscosity", 0.25f), ("FluidDensity", 0.5f), ("FluidParticles", 3000f), ("ScreenScale", 20f), ("TimeStep", 0.005f));
         Assert.Equal(new[] { "流体速度：2.0 m/s", "流体粘性：0.250 Pa・s", "流体密度：0.50 g/cm3", "総粒子数：3000", "画面スケール：20.0 m", "時間ステップ：0.005 s" },
@@ -34,7 +34,7 @@ public partial class JobTests
     }
 
     [Fact]
-    public void J4_PlayPauseLocksControlsAndRelaysAChangedCountOnStart()
+    public void PlayPauseLocksControlsAndRelaysAChangedCountOnStart()
     {
         scene.Set("Slider_FluidParticles", 1000f);
         scene.Frame();
@@ -55,7 +55,7 @@ public partial class JobTests
     }
 
     [Fact]
-    public void J6_EachFrameDrawsOnePointPerParticleRunningOrPaused()
+    public void EachFrameDrawsOnePointPerParticleRunningOrPaused()
     {
         foreach (bool running in new[] { false, true })
         {
@@ -73,7 +73,7 @@ public partial class JobTests
     }
 
     [Fact]
-    public void J8_J9_ResetLaysTheLatticeAgainAndSettingStops()
+    public void ResetLaysTheLatticeAgainAndSettingStops()
     {
         Vector4[] start = scene.Particles();
         Assert.Equal("Button_Setting is locked", scene.Press("Button_Setting"));
@@ -94,7 +94,7 @@ public partial class JobTests
     }
 
     [Fact]
-    public void J10_PresetsSetTheFluidSliders()
+    public void PresetsSetTheFluidSliders()
     {
         Assert.Null(scene.Press("Button_Air"));
         Assert.Equal(new[] { "流体密度：0.10 g/cm3", "流体粘性：0.020 Pa・s", "流体速度：2.5 m/s", "時間ステップ：0.005 s" },
@@ -104,7 +104,7 @@ public partial class JobTests
     }
 
     [Fact]
-    public void J11_ClickOnEmptySpaceTogglesButNotOnTheObstacleOrThePanel()
+    public void ClickOnEmptySpaceTogglesButNotOnTheObstacleOrThePanel()
     {
         scene.Click(1500f, 900f);
         Assert.Equal("停止", scene.PlayLabel);
@@ -116,7 +116,7 @@ public partial class JobTests
     }
 
     [Fact]
-    public void J12_DragKeepsTheGrabOffsetAndTheObstacleInsideTheView()
+    public void DragKeepsTheGrabOffsetAndTheObstacleInsideTheView()
     {
         // 108 px a metre about the screen's centre.
         scene.Drag(980f, 540f, 1280f, 756f);
@@ -127,7 +127,7 @@ public partial class JobTests
     }
 
     [Fact]
-    public void J13_WheelAndPinchResizeWithinTheSliderAndTheViewCap()
+    public void WheelAndPinchResizeWithinTheSliderAndTheViewCap()
     {
         scene.Frame(false, 100f);
         Assert.Equal(1.05f, scene.ui.Slider_ObjSize.value, 3);

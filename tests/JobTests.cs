@@ -56,7 +56,7 @@ public partial class JobTests
     }
 
     [Fact]
-    public void J1_StartsPausedWithTheLatticeLaidOut()
+    public void StartsPausedWithTheLatticeLaidOut()
     {
         Assert.Equal("開始", scene.PlayLabel);
         Assert.False(scene.ui.Button_Setting.interactable);
@@ -79,7 +79,7 @@ public partial class JobTests
     }
 
     [Fact]
-    public void J5_RunningMovesTheStreamPastTheObstacle()
+    public void RunningMovesTheStreamPastTheObstacle()
     {
         Run(150);
         Assert.Equal("Time : 1.500 s", scene.ui.Text_ElapsedTime.text);
@@ -107,7 +107,7 @@ public partial class JobTests
     }
 
     [Fact]
-    public void J7_PressureMapShowsTheGridAndIsHigherAheadOfTheObstacle()
+    public void PressureMapShowsTheGridAndIsHigherAheadOfTheObstacle()
     {
         Move(("ObjShape", 1f), ("ObjSize", 2f));
         Assert.Null(scene.Press("Button_Pressure"));
