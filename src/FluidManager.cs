@@ -369,11 +369,11 @@ public class FluidManager : MonoBehaviour
 
     if (uiManager.Obstacle != null)
     {
-        float subSize = uiManager.Slider_ObjSize.value;
+        float objSize = uiManager.Slider_ObjSize.value;
         float deformation = uiManager.Slider_ObjDeform.value;
         
         fluidCompute.SetVector("_ObjPos", uiManager.Obstacle.position);
-        fluidCompute.SetVector("_ObjScale", new Vector2(subSize * deformation, subSize));
+        fluidCompute.SetVector("_ObjScale", new Vector2(objSize * deformation, objSize));
         // Degrees from the slider are negated and turned into radians for the shader.
         fluidCompute.SetFloat("_ObjRotation", -uiManager.Slider_ObjRotate.value * Mathf.Deg2Rad);
         // The slider value is rounded to a whole shape index.

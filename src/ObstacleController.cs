@@ -71,22 +71,22 @@ public class ObstacleController : MonoBehaviour
         {
             touchStartPos = inputPos;
             
-            Vector3 localMousePos = GetMouseWorldPositionCustom(inputPos);
+            Vector3 worldMousePos = GetMouseWorldPosition(inputPos);
             
-            Collider2D hit = Physics2D.OverlapPoint(localMousePos);
+            Collider2D hit = Physics2D.OverlapPoint(worldMousePos);
 
             if (hit != null && hit.transform == transform) 
             {
                 isDragging = true;
                 // Keeps the grab point fixed relative to the obstacle, so it does not jump to the
                 // cursor.
-                dragOffset = transform.position - localMousePos;
+                dragOffset = transform.position - worldMousePos;
             }
         }
 
         if (isDragging && isHeld)
         {
-            Vector3 planeCursor = GetMouseWorldPositionCustom(inputPos) + dragOffset;
+            Vector3 planeCursor = GetMouseWorldPosition(inputPos) + dragOffset;
             
             // 카메라 vision 내에서 움직이도록
             float CamSize = mainCamera.orthographicSize;
@@ -156,8 +156,8 @@ public class ObstacleController : MonoBehaviour
             float deformation = uiManager.Slider_ObjDeform.value;
             // Distance from y = 0. The farther the obstacle is from centre, the smaller it is
             // allowed to grow.
-            float signedObjPosY = Mathf.Abs(transform.position.y); // 수직 단면 C(카메라 센터 - obj pivotPoint)
-            float maxSpawnRange = CamSize - maxSpawnFrac - signedObjPosY;
+            float objDistanceY = Mathf.Abs(transform.position.y); // 수직 단면 C(카메라 센터 - obj pivotPoint)
+            float maxSpawnRange = CamSize - maxSpawnFrac - objDistanceY;
             if (maxSpawnRange < 0.01f) maxSpawnRange = 0.01f;
             // Caps the size so the diagonal of a deformation:1 box fits within twice the range.
             // With deformation 1 and range 2 the cap is about 2.83.
@@ -170,7 +170,7 @@ public class ObstacleController : MonoBehaviour
         }
     }
 
-    Vector3 GetMouseWorldPositionCustom(Vector2 screenPos)
+    Vector3 GetMouseWorldPosition(Vector2 screenPos)
     {
         Vector3 mousePos = new Vector3(screenPos.x, screenPos.y, -mainCamera.transform.position.z); 
         return mainCamera.ScreenToWorldPoint(mousePos);
